@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace TalneLor.Runtime
 {
     public static class LocalTokenPresence
@@ -14,23 +16,23 @@ namespace TalneLor.Runtime
                 // Files over 1 MiB are rejected before parsing, so the whole document is never
                 // read into memory.
                 if (stream.Length > 1_048_576) return TokenFileStatus.TooLarge;
-                using var document = System.Text.Json.JsonDocument.Parse(stream);
+                using var document = JsonDocument.Parse(stream);
                 var root = document.RootElement;
                 foreach (var field in fields)
                 {
                     // Checked on every step because the previous property may be a number or
                     // array, where TryGetProperty would throw.
-                    if (root.ValueKind != System.Text.Json.JsonValueKind.Object) return TokenFileStatus.InvalidJson;
+                    if (root.ValueKind != JsonValueKind.Object) return TokenFileStatus.InvalidJson;
                     if (!root.TryGetProperty(field, out root)) return TokenFileStatus.MissingToken;
                 }
                 // A JSON null counts as a missing token rather than invalid JSON.
-                if (root.ValueKind is not (System.Text.Json.JsonValueKind.String or System.Text.Json.JsonValueKind.Null))
+                if (root.ValueKind is not (JsonValueKind.String or JsonValueKind.Null))
                     return TokenFileStatus.InvalidJson;
                 return string.IsNullOrWhiteSpace(root.GetString()) ? TokenFileStatus.MissingToken : TokenFileStatus.Present;
             }
             catch (FileNotFoundException) { return TokenFileStatus.MissingFile; }
             catch (DirectoryNotFoundException) { return TokenFileStatus.MissingFile; }
-            catch (System.Text.Json.JsonException) { return TokenFileStatus.InvalidJson; }
+            catch (JsonException) { return TokenFileStatus.InvalidJson; }
             catch (IOException) { return TokenFileStatus.Unreadable; }
             catch (UnauthorizedAccessException) { return TokenFileStatus.Unreadable; }
         }
