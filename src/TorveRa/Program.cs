@@ -23,7 +23,7 @@ internal static class Program
 internal sealed class TrayContext : ApplicationContext
 {
     private readonly NotifyIcon _notifyIcon;
-    private readonly System.Windows.Forms.Timer _timer;
+    private readonly System.Windows.Forms.Timer _tooltipTimer;
     private readonly System.Windows.Forms.Timer _monitorTimer;
     private StatusForm? _form;
 
@@ -39,9 +39,9 @@ internal sealed class TrayContext : ApplicationContext
         _notifyIcon.DoubleClick += (_, _) => OpenStatus();
         // The tooltip is refreshed every five minutes, while monitoring runs every fifteen
         // seconds.
-        _timer = new System.Windows.Forms.Timer { Interval = (int)TimeSpan.FromMinutes(5).TotalMilliseconds };
-        _timer.Tick += async (_, _) => await RefreshTooltipAsync();
-        _timer.Start();
+        _tooltipTimer = new System.Windows.Forms.Timer { Interval = (int)TimeSpan.FromMinutes(5).TotalMilliseconds };
+        _tooltipTimer.Tick += async (_, _) => await RefreshTooltipAsync();
+        _tooltipTimer.Start();
         _monitorTimer = new System.Windows.Forms.Timer { Interval = 15_000 };
         _monitorTimer.Tick += async (_, _) => await RunMonitoringAsync();
         _monitorTimer.Start();
@@ -129,8 +129,8 @@ internal sealed class TrayContext : ApplicationContext
     protected override void ExitThreadCore()
     {
         // Timers stop before the icon is disposed so no tick touches a disposed icon.
-        _timer.Stop();
-        _timer.Dispose();
+        _tooltipTimer.Stop();
+        _tooltipTimer.Dispose();
         _monitorTimer.Stop();
         _monitorTimer.Dispose();
         _notifyIcon.Visible = false;
